@@ -28,6 +28,19 @@ class WinCtl
     [DllImport("user32.dll")]
     static extern IntPtr GetWindow(IntPtr hWnd, uint cmd);
 
+    [DllImport("user32.dll")]
+    static extern bool EnumWindows(EnumWindowsProc proc, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint pid);
+
+    [DllImport("user32.dll")]
+    static extern int GetWindowTextLength(IntPtr hWnd);
+
+    delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
+    const uint GW_OWNER = 4;
+
     const uint SWP_NOZORDER = 0x0004;
     const uint SWP_NOACTIVATE = 0x0010;
     const uint SWP_SHOWWINDOW = 0x0040;
@@ -93,8 +106,8 @@ class WinCtl
             try
             {
                 var cmdLine = GetCommandLine(p);
-                if (cmdLine != null && cmdLine.Contains(portArg) && p.MainWindowHandle != IntPtr.Zero)
-                    return p.MainWindowHandle;
+                if (cmdLine != null && cmdLine.Contains(portArg) && MainWindow(p) != IntPtr.Zero)
+                    return MainWindow(p);
             }
             catch {}
         }
@@ -105,8 +118,8 @@ class WinCtl
             try
             {
                 var cmdLine = GetCommandLine(p);
-                if (cmdLine != null && cmdLine.Contains(httpArg) && p.MainWindowHandle != IntPtr.Zero)
-                    return p.MainWindowHandle;
+                if (cmdLine != null && cmdLine.Contains(httpArg) && MainWindow(p) != IntPtr.Zero)
+                    return MainWindow(p);
             }
             catch {}
         }
@@ -121,6 +134,22 @@ class WinCtl
             catch {}
         }
         return IntPtr.Zero;
+    }
+
+    // MainWindowHandle 只认可见窗口；hide 之后按进程枚举顶层窗口找回已隐藏的主窗口
+    static IntPtr MainWindow(Process p)
+    {
+        if (p.MainWindowHandle != IntPtr.Zero) return p.MainWindowHandle;
+        IntPtr found = IntPtr.Zero;
+        EnumWindows(delegate(IntPtr h, IntPtr l)
+        {
+            uint pid;
+            GetWindowThreadProcessId(h, out pid);
+            if ((int)pid != p.Id || GetWindow(h, GW_OWNER) != IntPtr.Zero || GetWindowTextLength(h) == 0) return true;
+            found = h;
+            return false;
+        }, IntPtr.Zero);
+        return found;
     }
 
     static string GetCommandLine(Process proc)
