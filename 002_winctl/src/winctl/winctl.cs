@@ -106,8 +106,9 @@ class WinCtl
             try
             {
                 var cmdLine = GetCommandLine(p);
-                if (cmdLine != null && cmdLine.Contains(portArg) && MainWindow(p) != IntPtr.Zero)
-                    return MainWindow(p);
+                IntPtr hwnd;
+                if (cmdLine != null && cmdLine.Contains(portArg) && (hwnd = MainWindow(p)) != IntPtr.Zero)
+                    return hwnd;
             }
             catch {}
         }
@@ -118,8 +119,9 @@ class WinCtl
             try
             {
                 var cmdLine = GetCommandLine(p);
-                if (cmdLine != null && cmdLine.Contains(httpArg) && MainWindow(p) != IntPtr.Zero)
-                    return MainWindow(p);
+                IntPtr hwnd;
+                if (cmdLine != null && cmdLine.Contains(httpArg) && (hwnd = MainWindow(p)) != IntPtr.Zero)
+                    return hwnd;
             }
             catch {}
         }
