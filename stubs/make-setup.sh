@@ -22,7 +22,7 @@ for f in $files; do json="$json,\"$f\":$(wc -c < "$work/$f")"; done
 json="{${json#,}}"
 mkdir -p "$(dirname "$out")"
 {
-  cat "$stubs/../001_wrappersrc/src/wrapper_src/bin/Debug/net48/SetupWrapper.exe"
+  cat "$stubs/../AiSetupWrapper/bin/Debug/net48/SetupWrapper.exe"
   for f in $files; do cat "$work/$f"; done
   printf '%s%s' "$json" AISetupWrp3
   perl -e 'print pack("Q<", $ARGV[0])' "${#json}"

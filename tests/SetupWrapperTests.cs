@@ -69,7 +69,7 @@ public class SetupWrapperTests
     [Fact]
     public void ReportsBrokenPayloads()
     {
-        Assert.Contains("安装数据不完整（1）", Error(Repo.File("001_wrappersrc/src/wrapper_src/bin/Debug/net48/SetupWrapper.exe")));
+        Assert.Contains("安装数据不完整（1）", Error(Repo.File("AiSetupWrapper/bin/Debug/net48/SetupWrapper.exe")));
         byte[] setup = File.ReadAllBytes(MakeSetup());
         Assert.Contains("安装数据不完整（3）：brand.ico", Error(Altered(setup, "\"brand.ico\"", "\"brand.icx\"")));
         Assert.Contains("释放文件失败（代码", Error(Altered(setup, "7z\u00BC\u00AF\u0027\u001C", "000000")));

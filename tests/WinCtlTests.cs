@@ -14,7 +14,7 @@ public class WinCtlTests
     static void AssertRun(string args, int exit, string error)
     {
         var psi = new ProcessStartInfo { RedirectStandardError = true };
-        using (Process p = Repo.Mono(Repo.File("002_winctl/src/winctl/bin/Debug/net48/winctl.exe"), args, psi))
+        using (Process p = Repo.Mono(Repo.File("winctl/bin/Debug/net48/winctl.exe"), args, psi))
         {
             string stderr = p.StandardError.ReadToEnd();
             p.WaitForExit();
