@@ -173,21 +173,20 @@ namespace AiSetupWrapper
                     } else Log("asar patch skipped, count=" + hits);
                 } catch (Exception ex) { Log("asar patch warn: " + ex.Message); }
 
-                string instPath = _installDir;
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + ArpGuid)) {
                     k.SetValue("DisplayName", "AI获客助手");
                     k.SetValue("DisplayVersion", AppVersion);
-                    k.SetValue("DisplayIcon", Path.Combine(instPath, AppExeName) + ",0");
-                    k.SetValue("UninstallString", "\"" + Path.Combine(instPath, UninstExeName) + "\" /currentuser");
-                    k.SetValue("QuietUninstallString", "\"" + Path.Combine(instPath, UninstExeName) + "\" /currentuser /S");
-                    k.SetValue("InstallLocation", instPath);
+                    k.SetValue("DisplayIcon", Path.Combine(_installDir, AppExeName) + ",0");
+                    k.SetValue("UninstallString", "\"" + Path.Combine(_installDir, UninstExeName) + "\" /currentuser");
+                    k.SetValue("QuietUninstallString", "\"" + Path.Combine(_installDir, UninstExeName) + "\" /currentuser /S");
+                    k.SetValue("InstallLocation", _installDir);
                 }
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\" + ArpGuid)) {
-                    k.SetValue("InstallLocation", instPath);
+                    k.SetValue("InstallLocation", _installDir);
                 }
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\com.soldalin.ai-client")) {
-                    k.SetValue("ExePath", Path.Combine(instPath, AppExeName));
-                    k.SetValue("InstallDir", instPath);
+                    k.SetValue("ExePath", Path.Combine(_installDir, AppExeName));
+                    k.SetValue("InstallDir", _installDir);
                     k.SetValue("Version", AppVersion);
                     k.SetValue("ApiBaseUrl", ApiBase);
                     k.SetValue("Completed", 1, RegistryValueKind.DWord);
@@ -198,8 +197,8 @@ namespace AiSetupWrapper
                 Directory.CreateDirectory(userData);
                 string stateJson =
                     "{\r\n" +
-                    "  \"exePath\": " + JsonStr(Path.Combine(instPath, AppExeName)) + ",\r\n" +
-                    "  \"installDir\": " + JsonStr(instPath) + ",\r\n" +
+                    "  \"exePath\": " + JsonStr(Path.Combine(_installDir, AppExeName)) + ",\r\n" +
+                    "  \"installDir\": " + JsonStr(_installDir) + ",\r\n" +
                     "  \"version\": \"" + AppVersion + "\",\r\n" +
                     "  \"completed\": true,\r\n" +
                     "  \"apiBaseUrl\": \"" + ApiBase + "\"\r\n" +
@@ -209,7 +208,7 @@ namespace AiSetupWrapper
 
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs");
-                string icon = Path.Combine(instPath, "app-display.ico");
+                string icon = Path.Combine(_installDir, "app-display.ico");
                 CreateShortcut(Path.Combine(desktop, "AI智能获客.lnk"), mainExe, icon);
                 CreateShortcut(Path.Combine(startMenu, "AI智能获客.lnk"), mainExe, icon);
                 Log("shortcuts ok");
