@@ -147,7 +147,7 @@ class WinCtl
         {
             uint pid;
             GetWindowThreadProcessId(h, out pid);
-            if ((int)pid != p.Id || GetWindow(h, GW_OWNER) != IntPtr.Zero || GetWindowTextLength(h) == 0) return true;
+            if (pid != p.Id || GetWindow(h, GW_OWNER) != IntPtr.Zero || GetWindowTextLength(h) == 0) return true;
             found = h;
             return false;
         }, IntPtr.Zero);
