@@ -45,7 +45,7 @@ class WinCtl
     const uint SWP_NOACTIVATE = 0x0010;
     const uint SWP_SHOWWINDOW = 0x0040;
     const int SW_HIDE = 0;
-    const int SW_SHOW = 4;
+    const int SW_SHOWNOACTIVATE = 4;
     const int SW_SHOWNA = 8;
 
     static int Main(string[] args)
